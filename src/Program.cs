@@ -49,6 +49,7 @@ namespace Lannoro.CertInst
         // Exit code 11 tells the installer that the timeout stopped the run, not an error.
         Environment.Exit(11);
       };
+      abortTimer.Start();
 
       // Arguments must match whole words. "install" is checked first, so if both are given only
       // install runs.

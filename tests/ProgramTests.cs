@@ -97,5 +97,15 @@ namespace Lannoro.CertInst.Tests
       Assert.Empty(Log(dir));
     }
 
+    [Fact]
+    public void OpenUsageBoxIsAbortedAfterTimeout()
+    {
+      var (process, dir) = Start("");
+      Assert.True(process.WaitForExit(150000));
+      Assert.Equal(11, process.ExitCode);
+      var entry = Assert.Single(Log(dir));
+      Assert.Contains("EntryType: 2\n", entry);
+      Assert.EndsWith("\nExecution of script aborted after 120 seconds.\0", entry);
+    }
   }
 }
