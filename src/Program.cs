@@ -125,28 +125,31 @@ namespace Lannoro.CertInst
     {
       // If this event source is not registered yet, WriteEntry tries to create it, which needs
       // administrative rights. Without them, logging itself throws.
-      var eventLog = new EventLog() { Source = "Lannoro Certinst" };
-      eventLog.WriteEntry(value, type);
+      using (var eventLog = new EventLog() { Source = "Lannoro Certinst" })
+        eventLog.WriteEntry(value, type);
     }
 
     private static bool ContainsCertificate(X509Certificate2 cert, StoreName name, StoreLocation location)
     {
-      var store = new X509Store(name, location);
-      store.Open(OpenFlags.ReadOnly);
-      // Contains compares certificates by their issuer and serial number, not by object reference,
-      // so a copy that is already in the store counts as present.
-      return store.Certificates.Contains(cert);
+      using (var store = new X509Store(name, location))
+      {
+        store.Open(OpenFlags.ReadOnly);
+        // Contains compares certificates by their issuer and serial number, not by object reference,
+        // so a copy that is already in the store counts as present.
+        return store.Certificates.Contains(cert);
+      }
     }
 
     private static void InstallCertificate(X509Certificate2 cert, StoreName name, StoreLocation location)
     {
-      var store = new X509Store(name, location);
-      store.Open(OpenFlags.ReadWrite);
-      // Checking again under the write handle means that if the certificate appeared after the
-      // read-only check, nothing is added twice.
-      if (!store.Certificates.Contains(cert))
-        store.Add(cert);
-      store.Close();
+      using (var store = new X509Store(name, location))
+      {
+        store.Open(OpenFlags.ReadWrite);
+        // Checking again under the write handle means that if the certificate appeared after the
+        // read-only check, nothing is added twice.
+        if (!store.Certificates.Contains(cert))
+          store.Add(cert);
+      }
     }
 
     private static void TryInstallCertificate(X509Certificate2 cert, StoreName name, StoreLocation location, string[] args)
@@ -179,13 +182,14 @@ namespace Lannoro.CertInst
 
     private static void UninstallCertificate(X509Certificate2 cert, StoreName name, StoreLocation location)
     {
-      var store = new X509Store(name, location);
-      store.Open(OpenFlags.ReadWrite);
-      // Removing only when the certificate is present keeps uninstall a no-op when it has already
-      // gone.
-      if (store.Certificates.Contains(cert))
-        store.Remove(cert);
-      store.Close();
+      using (var store = new X509Store(name, location))
+      {
+        store.Open(OpenFlags.ReadWrite);
+        // Removing only when the certificate is present keeps uninstall a no-op when it has already
+        // gone.
+        if (store.Certificates.Contains(cert))
+          store.Remove(cert);
+      }
     }
   }
 }
