@@ -154,8 +154,7 @@ namespace Lannoro.CertInst
 
     private static void TryInstallCertificate(X509Certificate2 cert, StoreName name, StoreLocation location, string[] args)
     {
-      var contains = ContainsCertificate(cert, name, location);
-      if (contains)
+      if (ContainsCertificate(cert, name, location))
       {
         Info("Install {0} skipped (already installed)", cert.Subject);
       }
@@ -168,8 +167,7 @@ namespace Lannoro.CertInst
 
     private static void TryUninstallCertificate(X509Certificate2 cert, StoreName name, StoreLocation location, string[] args)
     {
-      var contains = ContainsCertificate(cert, name, location);
-      if (!contains)
+      if (!ContainsCertificate(cert, name, location))
       {
         Info("Uninstall {0} skipped (not installed)", cert.Subject);
       }
